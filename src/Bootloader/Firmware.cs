@@ -68,7 +68,7 @@ namespace Bootloader
 					byte checksum = Convert.ToByte("0x" + groups[6], 16);
 
 					int address = (addh << 8) + addl;
-					int page = (address + 1) / AYUCR.PAGESIZE;
+					int page = address / AYUCR.PAGESIZE;
 					int offset = address % AYUCR.PAGESIZE;
 
 					int CS = len + addl + addh + type + HexToSum(data);
