@@ -74,7 +74,7 @@ namespace Bootloader
 					int CS = len + addl + addh + type + HexToSum(data);
 					// The record checksum is the two's complement of the byte sum: a sum of 0x1F0
 					// needs checksum 0x10.
-					if ((byte)((~CS + 1) & 0xFF) != checksum)
+					if (((~CS + 1) & 0xFF) != checksum)
 						throw new ApplicationException("Bad checksum in file");
 
 					// Only data records are stored, and records past the last page are dropped;
@@ -124,7 +124,7 @@ namespace Bootloader
 
 						  address += space.Length / 2;
 						  int CS = data.Length / 2 + (address >> 8) + (address & 0xFF) + HexToSum(data);
-						  int checksum = (byte)(~CS + 1) & 0xFF;
+						  int checksum = (~CS + 1) & 0xFF;
 						  writer.WriteLine(":{0:X2}{1:X4}{2:X2}{3}{4:X2}", data.Length / 2, address, 0, data, checksum);
 						  address += data.Length / 2;
 
