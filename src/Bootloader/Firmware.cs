@@ -156,7 +156,7 @@ namespace Bootloader
 						for (int col = 0; col < 8; col++)
 						{
 							string str = pages[page].Substring(offset + col * 2, 2);
-							char character = str == "  " ? Convert.ToChar('\0') : Convert.ToChar(Convert.ToByte("0x" + str, 16));
+							char character = str == "  " ? '\0' : Convert.ToChar(Convert.ToByte("0x" + str, 16));
 							s += Char.IsControl(character) ? '.' : character;
 						}
 						s += "\n";
