@@ -105,8 +105,7 @@ namespace Bootloader
 		{
 			// Word address, sent low byte first: page 3 gives 96, sent as 0x60, 0x00.
 			ushort addr = (ushort)(page * AYUCR.PAGESIZE/2);
-			byte[] address = { (byte)(addr % 256), (byte)(addr / 256) };
-			return address;
+			return new byte[] { (byte)(addr % 256), (byte)(addr / 256) };
 		}
 
 		private byte Checksum(byte[] data)
